@@ -519,7 +519,7 @@ namespace BrireLor
                 if (Body.Trim() != "")
                 {
                     FileName = dtspharmacy.Rows[0]["Name"].ToString().Trim().Replace(" ", "_") + "_IQVIA_" + System.DateTime.Now.ToString("MMddyyyy") + "_" + System.DateTime.Now.ToString("hhmm") + ".txt";
-                    File.WriteAllText(Folder + "\\" + FileName, Body);
+                    File.WriteAllText(Path.Combine(Folder, FileName), Body);
                 }
 
 
