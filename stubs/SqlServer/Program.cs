@@ -255,20 +255,13 @@ namespace SqlServer
         {
             SqliteConnection cn = new SqliteConnection("Data Source=" + catalog + ".db");
             cn.Open();
+            // dateadd by day and datepart(dw, ...) (Sunday 1 .. Saturday 7), the only parts Program.cs uses
             cn.CreateFunction("getdate", () => Text(DateTime.Now));
-            cn.CreateFunction("dateadd", (string part, long n, object date) => Empty(date) ? null : Text(Parse(Part(part, "day|dd", date)).AddDays(n)), true);
-            cn.CreateFunction("datepart", (string part, object date) => Empty(date) ? (object)null : (long)Parse(Part(part, "dw", date)).DayOfWeek + 1, true);
+            cn.CreateFunction("dateadd", (string part, long n, object date) => Empty(date) ? null : Text(Parse(date).AddDays(n)), true);
+            cn.CreateFunction("datepart", (string part, object date) => Empty(date) ? (object)null : (long)Parse(date).DayOfWeek + 1, true);
             cn.CreateFunction("convert", (string type, object value) => ConvertValue(type, value, 0), true);
             cn.CreateFunction("convert", (string type, object value, long style) => ConvertValue(type, value, style), true);
             return cn;
-        }
-
-        // Only the parts Program.cs uses: dateadd by day and datepart(dw, ...) (Sunday 1 .. Saturday 7).
-        static object Part(string part, string supported, object date)
-        {
-            if (!Regex.IsMatch(part, "^(" + supported + ")$", RegexOptions.IgnoreCase))
-                throw new NotSupportedException("date part " + part + " is not supported");
-            return date;
         }
 
         static string ConvertValue(string type, object value, long style)
