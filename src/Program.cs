@@ -179,7 +179,6 @@ namespace BrireLor
 
                             
 
-                            RxIDLists = RxIDLists + RxID + ",";
                             if (drow["InsurancePlanId"].ToString().Trim() == "0")
                             {
                                 arrField = new List<string>();
@@ -393,7 +392,7 @@ namespace BrireLor
                                             }
                                             catch { }
                                             arrField.Add(ClsGeneral.AddStringToRightIquia(GetFieldResponse(MyArrRequestTxn, "Pricing", "BASISOFCOSTDETERMINATION").Trim(), 2, " "));//ingredientbasis
-                                            arrField.Add(ClsGeneral.AddStringToRightIquia(GetFieldResponse(MyArrRequestTxn, "ResponsePricing", "BASISOFREIMBURSEMENTDETERMINATION").Trim(), 2, " "));//provdercodeid
+                                            arrField.Add(ClsGeneral.AddStringToRightIquia(GetFieldResponse(MyArrResponseTxn, "ResponsePricing", "BASISOFREIMBURSEMENTDETERMINATION").Trim(), 2, " "));//provdercodeid
                                             arrField.Add(ClsGeneral.AddStringToLeftIquia(tdtamt, 8, "0"));//patientpayamount
 
                                             arrField.Add(ClsGeneral.AddStringToRightIquia("3", 1, " "));//pricingsource
@@ -493,13 +492,18 @@ namespace BrireLor
                                         }
                                         catch (Exception ex)
                                         {
+                                            Errorlog.WriteError("BrireLor", "CreateIqviaFile", "Rx " + drClaim["Rxid"].ToString() + " claim " + drClaim["ClaimID"].ToString() + " : " + ex.Message);
+                                            RxID = ""; // its claim line is missing: the Rx is not marked as uploaded
                                         }
                                     }
                                 }
                             }
+                            RxIDLists = RxIDLists + RxID + ",";
                         }
-                        catch
-                        { }
+                        catch (Exception ex)
+                        {
+                            Errorlog.WriteError("BrireLor", "CreateIqviaFile", "Rx " + RxID + " : " + ex.Message);
+                        }
                     }
                 }
                 string Folder = @"c:\Iqvia";

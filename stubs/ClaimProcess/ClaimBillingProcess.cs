@@ -170,10 +170,11 @@ namespace HLS.ClaimProcess
 
     public class ResponsePricing : Segment
     {
-        protected override string FieldIds { get { return "F5 PatientPayAmount F6 IngredientCostPaid F7 DispensingFeePaid F9 TotalAmountPaid"; } }
+        protected override string FieldIds { get { return "F5 PatientPayAmount F6 IngredientCostPaid F7 DispensingFeePaid F9 TotalAmountPaid FM BasisOfReimbursementDetermination"; } }
         public string PatientPayAmount { get; set; }
         public string IngredientCostPaid { get; set; }
         public string DispensingFeePaid { get; set; }
         public string TotalAmountPaid { get; set; }
+        public string BasisOfReimbursementDetermination { get; set; }
     }
 }

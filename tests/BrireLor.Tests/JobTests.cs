@@ -25,7 +25,7 @@ namespace BrireLor.Tests
             string args = "MySecureAdminDB=" + Path.Combine(Root, "db", "MySecureAdminDB.sql");
             string[][] catalogs =
             {
-                new[] { "Weekly", "" },
+                new[] { "Weekly", "insert into RX_Process(RxStatus, InsurancePlanId, Fill_Date, IqviaUpload) values(1, 0, dateadd(day, -(datepart(dw, getdate()) % 7) - 5, getdate()), 0);" },
                 new[] { "Refused", "" },
                 new[] { "NoLogin", "update Iqvia_setting set SFTPLogin='';" },
                 new[] { "Offline", "update Iqvia_setting set IsLive=0;" },
@@ -163,11 +163,13 @@ namespace BrireLor.Tests
 
             // NCPDP, Rx number, drug name, quantity, cost, receiver NPI, gender, transaction code
             Assert.Equal("1234567|100001         |Amoxicillin 500 mg capsule e|0000030000|00001999|1111111111|1|D", At(cash, 0, 7, 27, 15, 79, 28, 147, 10, 160, 8, 387, 10, 403, 1, 426, 1));
-            // NCPDP, Rx number, ingredient cost submitted and paid, patient pay, total paid, BIN, receiver NPI, gender, transaction code and PCN
-            Assert.Equal("7654321|000123456      |00001250|00001200|00000500|00001700|610014|2222222222|2|DMEDDPRIME ", At(claim, 0, 7, 27, 15, 160, 8, 168, 8, 200, 8, 208, 8, 282, 6, 387, 10, 403, 1, 426, 11));
+            // NCPDP, Rx number, ingredient cost submitted and paid, patient pay, total paid, basis of cost and of reimbursement, BIN, receiver NPI, gender, transaction code and PCN
+            Assert.Equal("7654321|000123456      |00001250|00001200|00000500|00001700|0103|610014|2222222222|2|DMEDDPRIME ", At(claim, 0, 7, 27, 15, 160, 8, 168, 8, 200, 8, 208, 8, 216, 4, 282, 6, 387, 10, 403, 1, 426, 11));
             Assert.Equal("00001700|RMEDDPRIME ", At(reversal, 208, 8, 426, 11));
 
-            Assert.Equal(new[] { "1", "1", "0" }, Column("Weekly", "select IqviaUpload from RX_Process order by RecordID"));
+            // the fill with no written date has no line, so it stays unmarked and its error is logged
+            Assert.Equal(new[] { "1", "1", "0", "0" }, Column("Weekly", "select IqviaUpload from RX_Process order by RecordID"));
+            Assert.Contains("CreateIqviaFile : Rx 4 : ", File.ReadAllText(Path.Combine(work, "ErrorLog.txt")));
             Assert.Contains("Total 2 Rx# uploaded to Iqvia Server Successfully.", Column("Weekly", "select Description from Rx_DailyActivityLog"));
             Assert.Contains(Path.GetFileName(file), Column("MySecureAdminDB", "select FileName from IqviaFileUpload"));
         }
