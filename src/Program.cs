@@ -67,7 +67,6 @@ namespace BrireLor
             try
             {
                 string Body = "";
-                Body = "";
                 HLS.ClaimProcess.ClaimBillingProcess claimprocess = new HLS.ClaimProcess.ClaimBillingProcess(HLS.ClaimProcess.BillingType.PointOfSale, ClsGeneral.DecodePassword(ClsConfig.ConfigList["DBConfig".ToUpper()].ToString()));
                 ArrayList MyArrRequestTxn = null;
                 ArrayList MyArrResponseTxn = null;
@@ -535,12 +534,11 @@ namespace BrireLor
                     string Msg = "";
                     foreach (FileInfo file in filesInDir)
                     {
-                        fname = "";
-                        fname = file.Name.ToString().Trim();
+                        fname = file.Name.Trim();
                         if (fname == "")
                             continue;
 
-                        if (UploadToServer(file.FullName.ToString(), fname, dtFtp, ref Msg))
+                        if (UploadToServer(file.FullName, fname, dtFtp, ref Msg))
                         {
                             int c = 0;
                             // update process upload
@@ -664,7 +662,7 @@ namespace BrireLor
             {
 
             }
-            return stringQuantityDispensed.Replace(".", "").Replace("-", ""); ;
+            return stringQuantityDispensed.Replace(".", "").Replace("-", "");
         }
         public static string FormatCashDecimalNumber(string str)
         {
