@@ -26,28 +26,28 @@ namespace BrireLor
                     return;
                 }
                
-                DataTable dtsetiing = DB.GetData("select * from Iqvia_setting");
-                if (dtsetiing.Rows.Count > 0)
+                DataTable dtSetting = DB.GetData("select * from Iqvia_setting");
+                if (dtSetting.Rows.Count > 0)
                 {
                     
-                    if (dtsetiing.Rows[0]["IsLive"].ToString().Trim() != "0")
+                    if (dtSetting.Rows[0]["IsLive"].ToString().Trim() != "0")
                     {
-                        if (dtsetiing.Rows[0]["SFTPUrl"].ToString().Trim() == "")
+                        if (dtSetting.Rows[0]["SFTPUrl"].ToString().Trim() == "")
                         {
                             Errorlog.WriteError("BrireLor", "BrireLor", "Invalid SFTP URL.");
                             return;
                         }
-                        if (dtsetiing.Rows[0]["SFTPLogin"].ToString().Trim() == "")
+                        if (dtSetting.Rows[0]["SFTPLogin"].ToString().Trim() == "")
                         {
                             Errorlog.WriteError("BrireLor", "BrireLor", "Invalid SFTP Login.");
                             return;
                         }
-                        if (dtsetiing.Rows[0]["SFTPPassword"].ToString().Trim() == "")
+                        if (dtSetting.Rows[0]["SFTPPassword"].ToString().Trim() == "")
                         {
                             Errorlog.WriteError("BrireLor", "BrireLor", "Invalid SFTP Password.");
                             return;
                         }
-                        if (dtsetiing.Rows[0]["SFTPSendingDir"].ToString().Trim() == "")
+                        if (dtSetting.Rows[0]["SFTPSendingDir"].ToString().Trim() == "")
                         {
                             Errorlog.WriteError("BrireLor", "BrireLor", "Invalid SFTP Uploading Directory.");
                             return;
@@ -86,7 +86,7 @@ namespace BrireLor
                 string Address = "";
                 string Zip = "";
                 string sex = "";
-                string sReceiverpharmacyid = ""; // Pharmacy zip
+                string PharmacyZip = "";
                 string receiverid = ""; // Pharmacy NPI
                 string refillqualifier = "";
                 string refilliD = "";
@@ -150,7 +150,7 @@ namespace BrireLor
                                 sex = "1";
                             else
                                 sex = "0";
-                            sReceiverpharmacyid = dtspharmacy.Rows[0]["zip"].ToString().Trim();
+                            PharmacyZip = dtspharmacy.Rows[0]["zip"].ToString().Trim();
                             receiverid = dtspharmacy.Rows[0]["npi"].ToString().Trim();
                             if (drow["Compound_Drug"].ToString().Trim() == "1")
                                 stringSubmissionClarificationCode = "2";
@@ -185,7 +185,7 @@ namespace BrireLor
                                 arrField.Add(ClsGeneral.AddStringToRightIquia(ncpdp, 7, " ")); //NCPDP
                                 arrField.Add(ClsGeneral.AddStringToRightIquia(" ", 7, " "));
                                 arrField.Add(ClsGeneral.AddStringToRightIquia(" ", 4, " "));
-                                arrField.Add(ClsGeneral.AddStringToRightIquia(sReceiverpharmacyid, 9, " "));//PharmacyZip
+                                arrField.Add(ClsGeneral.AddStringToRightIquia(PharmacyZip, 9, " "));//PharmacyZip
                                 arrField.Add(ClsGeneral.AddStringToRightIquia(drow["RxPrintID"].ToString().Replace("-","").Trim(), 15, " "));
                                 arrField.Add(ClsGeneral.AddStringToRightIquia(System.Convert.ToDateTime(drow["Written_Date"].ToString().Trim()).ToString("yyyyMMdd"), 8, " "));//PrescriptionWritten
                                 arrField.Add(ClsGeneral.AddStringToRightIquia(System.Convert.ToDateTime(drow["Fill_Date"].ToString().Trim()).ToString("yyyyMMdd"), 8, " "));//DateOfService
@@ -345,7 +345,7 @@ namespace BrireLor
                                             arrField.Add(ClsGeneral.AddStringToRightIquia(ncpdp, 7, " ")); //NCPDP
                                             arrField.Add(ClsGeneral.AddStringToRightIquia(" ", 7, " "));
                                             arrField.Add(ClsGeneral.AddStringToRightIquia(" ", 4, " "));
-                                            arrField.Add(ClsGeneral.AddStringToRightIquia(sReceiverpharmacyid, 9, " "));//PharmacyZip
+                                            arrField.Add(ClsGeneral.AddStringToRightIquia(PharmacyZip, 9, " "));//PharmacyZip
 
 
                                             //---------------Principal Request-------------------------
@@ -652,61 +652,61 @@ namespace BrireLor
         }
         public static string FormatDecimalNumber(string str)
         {
-            string stringQuantityDispensed = "";
+            string stringAmount = "";
             try
             {
-                stringQuantityDispensed = (Convert.ToDouble(str) * 100).ToString();
+                stringAmount = (Convert.ToDouble(str) * 100).ToString();
 
             }
             catch
             {
 
             }
-            return stringQuantityDispensed.Replace(".", "").Replace("-", "");
+            return stringAmount.Replace(".", "").Replace("-", "");
         }
         public static string FormatCashDecimalNumber(string str)
         {
-            string stringQuantityDispensed = "";
+            string stringAmount = "";
             try
             {
-                stringQuantityDispensed = string.Format("{0:0.00}", Convert.ToDouble(str));
-                stringQuantityDispensed = (Convert.ToDouble(stringQuantityDispensed) * 100).ToString();
+                stringAmount = string.Format("{0:0.00}", Convert.ToDouble(str));
+                stringAmount = (Convert.ToDouble(stringAmount) * 100).ToString();
 
             }
             catch
             {
 
             }
-            return stringQuantityDispensed.Replace(".", "").Replace("-", "");
+            return stringAmount.Replace(".", "").Replace("-", "");
         }
 
         public static string Formatamount(string str)
         {
-            string stringQuantityDispensed = "";
+            string stringAmount = "";
             try
             {
-                stringQuantityDispensed = ClsGeneral.Formatamount(str,"",DtRxMaster,false);
-                stringQuantityDispensed = FormatDecimalNumber(stringQuantityDispensed);
+                stringAmount = ClsGeneral.Formatamount(str,"",DtRxMaster,false);
+                stringAmount = FormatDecimalNumber(stringAmount);
             }
             catch
             {
 
             }
-            return stringQuantityDispensed;
+            return stringAmount;
         }
         public static string FormatamountToDecimal(string str)
         {
-            string stringQuantityDispensed = "";
+            string stringAmount = "";
             try
             {
-                stringQuantityDispensed = ClsGeneral.Formatamount(str,"",DtRxMaster,false);
+                stringAmount = ClsGeneral.Formatamount(str,"",DtRxMaster,false);
                 
             }
             catch
             {
 
             }
-            return stringQuantityDispensed;
+            return stringAmount;
         }
 
         public static string GetFieldResponse(ArrayList MyArr, string classname, string fieldname)
