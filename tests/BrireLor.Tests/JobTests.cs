@@ -86,7 +86,7 @@ namespace BrireLor.Tests
                     Thread.Sleep(250);
                 }
             }
-            Assert.True(false, "no server on port " + port);
+            Assert.Fail("no server on port " + port);
         }
     }
 
